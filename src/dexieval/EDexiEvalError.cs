@@ -1,0 +1,30 @@
+using System;
+using System.Runtime.Serialization;
+using System.Security.Permissions;
+using DexiLibrary;
+
+namespace DEXiEval
+{
+  // *** EDexiEvalError ***
+  public class EDexiEvalError : EDexiError
+  {
+    public EDexiEvalError()
+    {
+    }
+
+    public EDexiEvalError(string message)
+      : base(message)
+    {
+    }
+
+    public EDexiEvalError(string message, System.Exception innerException)
+      : base(message, innerException)
+    {
+    }
+
+    public EDexiEvalError(SerializationInfo info, StreamingContext context)
+      : base(info, context)
+    {
+    }
+  }
+}
