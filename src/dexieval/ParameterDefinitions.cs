@@ -42,6 +42,7 @@ public class ParameterDefinition
         fDefInt = aDefault;
         fMinInt = aMin;
         fMaxInt = aMax;
+        fRangeChecking = true;
     }
 
     public string Id => fId;
@@ -138,6 +139,42 @@ public class ParameterDefinitions
     }
 
     public Dictionary<string, ParameterDefinition> Parameters => fParameters;
+
+    // An argument starting with "-", "--" or "/" is a parameter, anything else a file.
+    public MatchResponse Match(string aArg)
+    {
+        string par = aArg.StartsWith("--") ? aArg.Substring(2) : aArg.StartsWith("-") || aArg.StartsWith("/") ? aArg.Substring(1) : null;
+        if (par == null)
+        {
+            return new(new(fFileParameter, aArg));
+        }
+        if (fParameters.TryGetValue(par.ToLower(), out ParameterDefinition exact) && exact.Type == ParameterType.NoArg)
+        {
+            return new(new(exact));
+        }
+        foreach (ParameterDefinition def in fParameters.Values)
+        {
+            if (def.Type == ParameterType.NoArg || !par.StartsWith(def.Id, System.StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+            string rest = par.Substring(def.Id.Length);
+            if (def.Type == ParameterType.StringArg)
+            {
+                return new(new(def, rest));
+            }
+            if (rest == "")
+            {
+                return new(new(def, def.DefInt));
+            }
+            if (!int.TryParse(rest, out int n) || (def.RangeChecking && (n < def.MinInt || n > def.MaxInt)))
+            {
+                return new(null, $"Invalid argument of parameter {aArg}: expected an integer from {def.MinInt} to {def.MaxInt}");
+            }
+            return new(new(def, n));
+        }
+        return new(null, $"Unknown parameter: {aArg}");
+    }
 }
 
 public class ProgramArgument
@@ -189,4 +226,31 @@ public class ProgramArguments
     public List<ProgramArgument> PositionalArguments => fPositionalArguments;
 
     public List<ProgramArgument> GeneralArguments => fGeneralArguments;
+
+    // Returns the errors, null when there are none.
+    public List<string> Parse(string[] aArgs, ParameterDefinitions aDefinitions)
+    {
+        fArguments = new();
+        fFiles = new();
+        fPositionalArguments = new();
+        fGeneralArguments = new();
+        fErrors = new();
+        foreach (string arg in aArgs)
+        {
+            MatchResponse response = aDefinitions.Match(arg);
+            if (response.Error != null)
+            {
+                fErrors.Add(response.Error);
+                continue;
+            }
+            ProgramArgument argument = response.Argument;
+            fArguments.Add(argument);
+            if (argument.Id == null)
+            {
+                fFiles.Add(argument.StringValue);
+            }
+            (argument.Parameter.Positional ? fPositionalArguments : fGeneralArguments).Add(argument);
+        }
+        return fErrors.Count > 0 ? fErrors : null;
+    }
 }

@@ -782,7 +782,7 @@ namespace DEXiEval {
                 DexiLibrary.DexiOffAlternativesTable table = new DexiLibrary.DexiOffAlternativesTable(fModel);
                 table.Settings = fCurrentSettings;
                 _ = table.LoadFromModel(fModel, false);
-                if (fFileFormat == FileFormat.Csv) {
+                if (fmt == FileFormat.Csv) {
                     table.SaveToCSVFile(dstFn);
                 }
                 else {
