@@ -47,33 +47,30 @@ namespace DEXiEval {
         }
         
         public static string FileFormatString(FileFormat aFormat) {
-            string line;
-            FileFormat anEnumValue = aFormat;
-            string switchTmp;
-            switch (anEnumValue) {
+            string name;
+            switch (aFormat) {
                 case FileFormat.Csv:
                 {
-                    switchTmp = "csv";
+                    name = "csv";
                     break;
                 }
                 case FileFormat.Tab:
                 {
-                    switchTmp = "tab";
+                    name = "tab";
                     break;
                 }
                 case FileFormat.Json:
                 {
-                    switchTmp = "json";
+                    name = "json";
                     break;
                 }
                 default:
                 {
-                    switchTmp = null;
+                    name = null;
                     break;
                 }
             }
-            line = switchTmp;
-            return line;
+            return name;
         }
         
         public static string ModelInfo() {
@@ -84,47 +81,42 @@ namespace DEXiEval {
         
         public static string SettingsInfo(DexiLibrary.DexiSettings aSettings, GeneralSettings aGeneralSettings = null) {
             string type;
-            DexiLibrary.EvaluationType anEnumValue = aSettings.EvalType;
-            string switchTmp;
-            switch (anEnumValue) {
+            switch (aSettings.EvalType) {
                 case DexiLibrary.EvaluationType.Set:
                 {
-                    switchTmp = "set";
+                    type = "set";
                     break;
                 }
                 case DexiLibrary.EvaluationType.Prob:
                 {
-                    switchTmp = "prob";
+                    type = "prob";
                     break;
                 }
                 case DexiLibrary.EvaluationType.Fuzzy:
                 {
-                    switchTmp = "fuzzy";
+                    type = "fuzzy";
                     break;
                 }
                 case DexiLibrary.EvaluationType.FuzzyNorm:
                 {
-                    switchTmp = "fuzzynorm";
+                    type = "fuzzynorm";
                     break;
                 }
                 default:
                 {
-                    switchTmp = "";
+                    type = "";
                     break;
                 }
             }
-            type = switchTmp;
             if (!(RemObjects.Elements.RTL.String.IsNullOrEmpty(type))) {
                 type = ("-" + (type + " "));
             }
             string qq;
-            OffEvaluationType anEnumValue2;
             if ((aGeneralSettings) == (null)) {
                 qq = "";
             }
             else { 
-                anEnumValue2 = aGeneralSettings.OffEvalType;
-                switch (anEnumValue2) {
+                switch (aGeneralSettings.OffEvalType) {
                     case OffEvaluationType.QQ2:
                     {
                         qq = "qq2";
@@ -165,9 +157,7 @@ namespace DEXiEval {
                 valueType = "strings";
             }
             else { 
-                DexiLibrary.ValueStringType anEnumValue3;
-                anEnumValue3 = aSettings.ValueType;
-                switch (anEnumValue3) {
+                switch (aSettings.ValueType) {
                     case DexiLibrary.ValueStringType.Base0:
                     {
                         valueType = "base0";
@@ -219,32 +209,28 @@ namespace DEXiEval {
                 csvFmt = "local";
             }
             string refType;
-            DexiLibrary.AttributeIdentification anEnumValue4;
-            anEnumValue4 = aSettings.AttId;
-            string switchTmp2;
-            switch (anEnumValue4) {
+            switch (aSettings.AttId) {
                 case DexiLibrary.AttributeIdentification.Name:
                 {
-                    switchTmp2 = "name";
+                    refType = "name";
                     break;
                 }
                 case DexiLibrary.AttributeIdentification.Id:
                 {
-                    switchTmp2 = "id";
+                    refType = "id";
                     break;
                 }
                 case DexiLibrary.AttributeIdentification.Path:
                 {
-                    switchTmp2 = "path";
+                    refType = "path";
                     break;
                 }
                 default:
                 {
-                    switchTmp2 = "unknown";
+                    refType = "unknown";
                     break;
                 }
             }
-            refType = switchTmp2;
             string jsonStruct;
             if ((aSettings?.JsonSettings?.StructureFormat) == null || (aSettings.JsonSettings.StructureFormat == DexiLibrary.DexiJsonStructureFormat.Flat)) {
                 jsonStruct = "flat";
@@ -259,10 +245,8 @@ namespace DEXiEval {
             else { 
                 jsonFmt = "compact";
             }
-            string fltDec;
-            fltDec = (("d" + DexiUtils.Utils.IntToStr(aSettings.FltDecimals)));
-            string memDec;
-            memDec = (("m" + DexiUtils.Utils.IntToStr(aSettings.MemDecimals)));
+            string fltDec = "d" + DexiUtils.Utils.IntToStr(aSettings.FltDecimals);
+            string memDec = "m" + DexiUtils.Utils.IntToStr(aSettings.MemDecimals);
             string line = RemObjects.Elements.RTL.String.Format("{0}{1}-{2} -{3} -{4} -{5} -{6} -{7} -{8} -{9} -{10} -{11} -{12}", type, qq, up, valueType, altData, orient, indent, csvFmt, refType, jsonStruct, jsonFmt, fltDec, memDec);
             return line;
         }
