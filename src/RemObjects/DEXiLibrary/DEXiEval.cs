@@ -137,20 +137,20 @@ namespace DEXiEval {
             if (!(RemObjects.Elements.RTL.String.IsNullOrEmpty(qq))) {
                 qq = ("-" + (qq + " "));
             }
-            string up;
+            string expand;
             if (aSettings.ExpandUndef) {
                 if (aSettings.ExpandEmpty) {
-                    up = "expand";
+                    expand = "expand";
                 }
                 else { 
-                    up = "undefined";
+                    expand = "undefined";
                 }
             }
             else if (aSettings.ExpandEmpty) {
-                up = "empty";
+                expand = "empty";
             }
             else { 
-                up = "noexpand";
+                expand = "noexpand";
             }
             string valueType;
             if (aSettings.UseDexiStringValues) {
@@ -247,7 +247,7 @@ namespace DEXiEval {
             }
             string fltDec = "d" + DexiUtils.Utils.IntToStr(aSettings.FltDecimals);
             string memDec = "m" + DexiUtils.Utils.IntToStr(aSettings.MemDecimals);
-            string line = RemObjects.Elements.RTL.String.Format("{0}{1}-{2} -{3} -{4} -{5} -{6} -{7} -{8} -{9} -{10} -{11} -{12}", type, qq, up, valueType, altData, orient, indent, csvFmt, refType, jsonStruct, jsonFmt, fltDec, memDec);
+            string line = RemObjects.Elements.RTL.String.Format("{0}{1}-{2} -{3} -{4} -{5} -{6} -{7} -{8} -{9} -{10} -{11} -{12}", type, qq, expand, valueType, altData, orient, indent, csvFmt, refType, jsonStruct, jsonFmt, fltDec, memDec);
             return line;
         }
         
@@ -342,7 +342,6 @@ namespace DEXiEval {
                         || ((aErrors.Count) == (0))) {
                 return false;
             }
-            bool result = true;
             if ((aErrors) != (null)) {
                 foreach (string e in aErrors) {
                     string s = ("Error: " + e);
@@ -353,13 +352,12 @@ namespace DEXiEval {
             System.Console.Out.WriteLine();
             string help = ("For help, run " + (SoftwareName + " -help or -?"));
             System.Console.Out.WriteLine(help);
-            return result;
+            return true;
         }
         
         public static void DefineParameters() {
             fParameters = new ParameterDefinitions();
-            System.Collections.Generic.IEnumerable<string> vlist1;
-            vlist1 = new string[] {
+            System.Collections.Generic.IEnumerable<string> generalIds = new string[] {
                     ("?"),
                     ("help"),
                     ("l"),
@@ -369,9 +367,8 @@ namespace DEXiEval {
                     ("save"),
                     ("dxi"),
                     ("keep")};
-            fParameters.AddNoArgParameters(vlist1, false);
-            System.Collections.Generic.IEnumerable<string> vlist2;
-            vlist2 = new string[] {
+            fParameters.AddNoArgParameters(generalIds, false);
+            System.Collections.Generic.IEnumerable<string> formatIds = new string[] {
                     ("tab"),
                     ("csv"),
                     ("json"),
@@ -425,9 +422,8 @@ namespace DEXiEval {
                     ("ji"),
                     ("jc"),
                     ("compact")};
-            fParameters.AddNoArgParameters(vlist2, true);
-            System.Collections.Generic.IEnumerable<string> vlist3;
-            vlist3 = new string[] {
+            fParameters.AddNoArgParameters(formatIds, true);
+            System.Collections.Generic.IEnumerable<string> evaluationIds = new string[] {
                     ("es"),
                     ("set"),
                     ("ep"),
@@ -449,7 +445,7 @@ namespace DEXiEval {
                     ("qq2"),
                     ("qqold"),
                     ("qq1")};
-            fParameters.AddNoArgParameters(vlist3, false);
+            fParameters.AddNoArgParameters(evaluationIds, false);
             fParameters.AddParameter(new ParameterDefinition("r", ParameterType.StringArg, ArgumentType.Optional));
             fParameters.AddParameter(new ParameterDefinition("d", ParameterType.NumArg, ArgumentType.Optional)).SetRange(-1, -1, 10);
             fParameters.AddParameter(new ParameterDefinition("m", ParameterType.NumArg, ArgumentType.Optional)).SetRange(-1, -1, 10);
@@ -457,18 +453,17 @@ namespace DEXiEval {
         
         public static void ParseArguments(string[] args) {
             fArguments = new ProgramArguments();
-            System.Collections.Generic.List<string> anErrors;
-            anErrors = fArguments.Parse(args, fParameters);
-            if ((anErrors) != (null)) {
-                fErrors.AddRange(anErrors);
+            System.Collections.Generic.List<string> errors = fArguments.Parse(args, fParameters);
+            if ((errors) != (null)) {
+                fErrors.AddRange(errors);
             }
         }
         
         public static void ProcessGeneralSettings() {
             fGeneral = new GeneralSettings();
-            System.Collections.Generic.List<ProgramArgument> arg = fArguments.GeneralArguments;
-            if ((arg) != (null)) {
-                foreach (ProgramArgument par in arg) {
+            System.Collections.Generic.List<ProgramArgument> arguments = fArguments.GeneralArguments;
+            if ((arguments) != (null)) {
+                foreach (ProgramArgument par in arguments) {
                     string id = par.Id;
                     int idx;
                     System.Collections.Generic.Dictionary<string, int> map = (fGeneralParameterMap) != (null) ? fGeneralParameterMap : BuildGeneralParameterMap();
@@ -580,9 +575,7 @@ namespace DEXiEval {
         }
         
         public static void CheckParameters() {
-            int n;
-            System.Collections.Generic.List<string> fl = fArguments.Files;
-            n = fl.Count;
+            int n = fArguments.Files.Count;
             if (n < 1) {
                 AddError("Input file required: DEXi-file");
             }
@@ -613,26 +606,26 @@ namespace DEXiEval {
             if ((aSettings) == (null)) {
                 aSettings = fCurrentSettings;
             }
-            System.Collections.Generic.List<DexiLibrary.DexiJsonAttributeElement> aElements = new System.Collections.Generic.List<DexiLibrary.DexiJsonAttributeElement>();
+            System.Collections.Generic.List<DexiLibrary.DexiJsonAttributeElement> elements = new System.Collections.Generic.List<DexiLibrary.DexiJsonAttributeElement>();
             if (aSettings.AttId == DexiLibrary.AttributeIdentification.Name) {
-                aElements.Add(DexiLibrary.DexiJsonAttributeElement.Name);
+                elements.Add(DexiLibrary.DexiJsonAttributeElement.Name);
             }
             else if (aSettings.AttId == DexiLibrary.AttributeIdentification.Id) {
-                aElements.Add(DexiLibrary.DexiJsonAttributeElement.Id);
+                elements.Add(DexiLibrary.DexiJsonAttributeElement.Id);
             }
             else if (aSettings.AttId == DexiLibrary.AttributeIdentification.Path) {
-                aElements.Add(DexiLibrary.DexiJsonAttributeElement.Path);
+                elements.Add(DexiLibrary.DexiJsonAttributeElement.Path);
             }
             if (aSettings.UseDexiStringValues) {
-                aElements.Add(DexiLibrary.DexiJsonAttributeElement.Value);
+                elements.Add(DexiLibrary.DexiJsonAttributeElement.Value);
             }
             else {
-                aElements.Add(DexiLibrary.DexiJsonAttributeElement.NumValue);
+                elements.Add(DexiLibrary.DexiJsonAttributeElement.NumValue);
             }
             if (fGeneral.OffEvalType != OffEvaluationType.None) {
-                aElements.Add(DexiLibrary.DexiJsonAttributeElement.Offset);
+                elements.Add(DexiLibrary.DexiJsonAttributeElement.Offset);
             }
-            aSettings.JsonSettings.AlternativeElements = ((int)(DexiLibrary.DexiJsonSettings.SetElements(aElements)));
+            aSettings.JsonSettings.AlternativeElements = ((int)(DexiLibrary.DexiJsonSettings.SetElements(elements)));
             aSettings.JsonSettings.UseDexiStringValues = aSettings.UseDexiStringValues;
             aSettings.JsonSettings.ValueFormat = aSettings.ValueType;
             aSettings.JsonSettings.AttributeTypes = ((int)(DexiLibrary.DexiJsonAttIdentifier.Basic));
@@ -684,12 +677,12 @@ namespace DEXiEval {
                         }
                     }
                 }
-                DexiLibrary.DexiAlternatives aItem = response.Alternatives;
+                DexiLibrary.DexiAlternatives alternatives = response.Alternatives;
                 if (Verbose) {
-                    string s = RemObjects.Elements.RTL.String.Format("Loaded {0} alternatives", aItem.AltCount);
+                    string s = RemObjects.Elements.RTL.String.Format("Loaded {0} alternatives", alternatives.AltCount);
                     System.Console.Out.WriteLine(s);
                 }
-                fModel.AddAlternatives(aItem, true, false);
+                fModel.AddAlternatives(alternatives, true, false);
                 fModel.Evaluate(DexiLibrary.EvaluationType.Undefined);
             }
             else if (response.Errors != null) {
