@@ -1,6 +1,5 @@
 namespace DEXiEval;
 
-using System.Collections;
 using System.Collections.Generic;
 
 public enum ParameterType

@@ -37,8 +37,7 @@ namespace DEXiEval {
         }
         
         protected static void AddJsonElement(DexiLibrary.DexiJsonAttributeElement aElement) {
-            fCurrentSettings.JsonSettings.AlternativeElements = ((int)(DexiUtils.Utils.AddFlag(fCurrentSettings.JsonSettings.AlternativeElements.GetValueOrDefault(), ((int)(aElement))))
-                        );
+            fCurrentSettings.JsonSettings.AlternativeElements = DexiUtils.Utils.AddFlag(fCurrentSettings.JsonSettings.AlternativeElements.GetValueOrDefault(), ((int)(aElement)));
         }
         
         protected static void SetExpand(bool aUndef, bool aEmpty) {
@@ -630,8 +629,7 @@ namespace DEXiEval {
             aSettings.JsonSettings.ValueFormat = aSettings.ValueType;
             aSettings.JsonSettings.AttributeTypes = ((int)(DexiLibrary.DexiJsonAttIdentifier.Basic));
             if (aSettings.AltDataAll) {
-                aSettings.JsonSettings.AttributeTypes = ((int)(DexiUtils.Utils.AddFlag(aSettings.JsonSettings.AttributeTypes.GetValueOrDefault(), ((int)(DexiLibrary.DexiJsonAttIdentifier.Aggregate))))
-                            );
+                aSettings.JsonSettings.AttributeTypes = DexiUtils.Utils.AddFlag(aSettings.JsonSettings.AttributeTypes.GetValueOrDefault(), ((int)(DexiLibrary.DexiJsonAttIdentifier.Aggregate)));
             }
         }
         

@@ -9,7 +9,7 @@ namespace DEXiEvalNet.Properties {
             {
                 if (fDefaultInstance == null)
                 {
-                    fDefaultInstance = ((Settings)(global::System.Configuration.SettingsBase.Synchronized(new Settings())));
+                    fDefaultInstance = global::System.Configuration.SettingsBase.Synchronized(new Settings());
                 }
 
                 return fDefaultInstance;
